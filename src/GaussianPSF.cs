@@ -51,12 +51,14 @@ public static class GaussianPSF
         double[] outputs = new double[totalPoints];
         int idx = 0;
 
-        // The stride is added repeatedly in floating point, so the loop can produce fewer samples
-        // than xLen * yLen predicted. The trim below handles that case.
-        for (double y = startY; y < endY; y += stride)
+        // The loops run on the counts, not on a repeatedly added stride that could reach one
+        // sample more or fewer than xLen * yLen predicted.
+        for (int row = 0; row < yLen; row++)
         {
-            for (double x = startX; x < endX; x += stride)
+            double y = startY + row * stride;
+            for (int col = 0; col < xLen; col++)
             {
+                double x = startX + col * stride;
                 double val = CvImageUtility.BilinearSamplePixelValue(srcImage, y, x);
                 // Inputs are offsets from the centroid, so the fitted centre is an offset too, and
                 // zero is the starting guess.
@@ -64,14 +66,6 @@ public static class GaussianPSF
                 outputs[idx] = val;
                 idx++;
             }
-        }
-
-        // Trim if fewer actual points
-        if (idx != totalPoints)
-        {
-            totalPoints = idx;
-            Array.Resize(ref inputs, totalPoints);
-            Array.Resize(ref outputs, totalPoints);
         }
 
         double distance = Math.Sqrt(bb.Width * bb.Width + bb.Height * bb.Height) / 2.0;
