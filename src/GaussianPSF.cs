@@ -74,18 +74,16 @@ public static class GaussianPSF
         double parameter = Math.Max(0, peakValue - background);
         double delta = bb.Width / 8.0;
         double deltaY = bb.Height / 8.0;
-        double borderTol = 1e-8;
+        double tolerance = 1e-8;
         double maxIter = 200;
 
         // Initial guess: [amplitude, background, centerX, centerY, sigmaX, sigmaY, theta]
         double[] x0 = [parameter, background, 0, 0, bb.Width / 3.0, bb.Height / 3.0, 0];
         double[] lower = [0, 0, -delta, -deltaY, 0, 0, -Math.PI / 2];
-        double[] scale = [2, 1, delta, deltaY, distance, distance, Math.PI / 2];
-        double[] tolerances = [0.01, 0.01, 0.1, 0.1, 1.0, 1.0, 1.0];
+        double[] upper = [2, 1, delta, deltaY, distance, distance, Math.PI / 2];
+        double[] scale = [0.01, 0.01, 0.1, 0.1, 1.0, 1.0, 1.0];
 
-        // Arguments are passed by position into the solver's lower, upper, scale, tolerance and
-        // maxIter parameters.
-        double[]? result = LevenbergMarquardt(inputs, outputs, x0, lower, scale, tolerances, borderTol, (int)maxIter);
+        double[]? result = LevenbergMarquardt(inputs, outputs, x0, lower, upper, scale, tolerance, (int)maxIter);
 
         if (result == null) return null;
 
