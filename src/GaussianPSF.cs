@@ -75,7 +75,7 @@ public static class GaussianPSF
         double delta = bb.Width / 8.0;
         double deltaY = bb.Height / 8.0;
         double tolerance = 1e-8;
-        double maxIter = 200;
+        int maxIter = 200;
 
         // Initial guess: [amplitude, background, centerX, centerY, sigmaX, sigmaY, theta]
         double[] x0 = [parameter, background, 0, 0, bb.Width / 3.0, bb.Height / 3.0, 0];
@@ -83,7 +83,7 @@ public static class GaussianPSF
         double[] upper = [2, 1, delta, deltaY, distance, distance, Math.PI / 2];
         double[] scale = [0.01, 0.01, 0.1, 0.1, 1.0, 1.0, 1.0];
 
-        double[]? result = LevenbergMarquardt(inputs, outputs, x0, lower, upper, scale, tolerance, (int)maxIter);
+        double[]? result = LevenbergMarquardt(inputs, outputs, x0, lower, upper, scale, tolerance, maxIter);
 
         if (result == null) return null;
 
