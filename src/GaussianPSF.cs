@@ -68,19 +68,19 @@ public static class GaussianPSF
             }
         }
 
-        double distance = Math.Sqrt(bb.Width * bb.Width + bb.Height * bb.Height) / 2.0;
+        double halfDiagonal = Math.Sqrt(bb.Width * bb.Width + bb.Height * bb.Height) / 2.0;
         // The amplitude guess is the peak above background, floored at zero to match the lower
         // bound of zero.
-        double parameter = Math.Max(0, peakValue - background);
-        double delta = bb.Width / 8.0;
+        double amplitudeGuess = Math.Max(0, peakValue - background);
+        double deltaX = bb.Width / 8.0;
         double deltaY = bb.Height / 8.0;
         double tolerance = 1e-8;
         int maxIter = 200;
 
         // Initial guess: [amplitude, background, centerX, centerY, sigmaX, sigmaY, theta]
-        double[] x0 = [parameter, background, 0, 0, bb.Width / 3.0, bb.Height / 3.0, 0];
-        double[] lower = [0, 0, -delta, -deltaY, 0, 0, -Math.PI / 2];
-        double[] upper = [2, 1, delta, deltaY, distance, distance, Math.PI / 2];
+        double[] x0 = [amplitudeGuess, background, 0, 0, bb.Width / 3.0, bb.Height / 3.0, 0];
+        double[] lower = [0, 0, -deltaX, -deltaY, 0, 0, -Math.PI / 2];
+        double[] upper = [2, 1, deltaX, deltaY, halfDiagonal, halfDiagonal, Math.PI / 2];
         double[] scale = [0.01, 0.01, 0.1, 0.1, 1.0, 1.0, 1.0];
 
         double[]? result = LevenbergMarquardt(inputs, outputs, x0, lower, upper, scale, tolerance, maxIter);
