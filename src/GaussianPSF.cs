@@ -59,11 +59,10 @@ public static class GaussianPSF
             for (int col = 0; col < xLen; col++)
             {
                 double x = startX + col * stride;
-                double val = CvImageUtility.BilinearSamplePixelValue(srcImage, y, x);
                 // Inputs are offsets from the centroid, so the fitted centre is an offset too, and
                 // zero is the starting guess.
                 inputs[idx] = [x - star.Center.X, y - star.Center.Y];
-                outputs[idx] = val;
+                outputs[idx] = CvImageUtility.BilinearSamplePixelValue(srcImage, y, x);
                 idx++;
             }
         }
